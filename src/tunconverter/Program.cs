@@ -8,6 +8,7 @@ namespace tunconverter
     class Program
     {
         public static readonly int chunklength = 1;
+        public static readonly string soxpath = OperatingSystem.IsWindows() ? @"SoX\sox.exe" : "sox";
        
 		static void Main(string[] args)
         {
@@ -27,6 +28,7 @@ namespace tunconverter
 					Console.Write(new string('*', width));
 				}
 				catch(IOException) { }
+				catch(ArgumentOutOfRangeException) { }
 			}
 
             string inpath, ext;
@@ -62,7 +64,7 @@ namespace tunconverter
                 }
 
                 var psi = new ProcessStartInfo();
-                psi.FileName = @"SoX\sox.exe";
+                psi.FileName = soxpath;
                 if (channels > 1)
                 {
                     psi.Arguments = @" -M -t ima -r " + samplerate + " " + temp1 + " -t ima -r " + samplerate + " " + temp2 + " \"" + Path.ChangeExtension(inpath, args[1]) + "\"";
@@ -93,7 +95,7 @@ namespace tunconverter
                         samplerate = 22050;
 
                     var psi1 = new ProcessStartInfo();
-                    psi1.FileName = @"SoX\sox.exe";
+                    psi1.FileName = soxpath;
                     if (channels == 1)
                     {
                         psi1.Arguments = "\"" + inpath + "\" -r " + samplerate + " -t ima -";
@@ -119,7 +121,7 @@ namespace tunconverter
                     else
                     {
                         var psi2 = new ProcessStartInfo();
-                        psi2.FileName = @"SoX\sox.exe";
+                        psi2.FileName = soxpath;
                         psi2.Arguments = "\"" + inpath + "\" -r " + samplerate + " -t ima - remix 2";
                         psi2.UseShellExecute = false;
                         psi2.RedirectStandardOutput = true;
@@ -225,7 +227,7 @@ namespace tunconverter
         static void getInfo(string inputfile, out int channels, out int samplerate)
         {
             var psi = new ProcessStartInfo();
-            psi.FileName = @"SoX\sox.exe";
+            psi.FileName = soxpath;
             psi.Arguments = "--i \"" + inputfile + "\"";
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
