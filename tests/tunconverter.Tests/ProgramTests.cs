@@ -6,9 +6,11 @@ using Xunit;
 namespace tunconverter.Tests
 {
     // Each test runs the built program in its own process, in a fresh folder, with no TERM (as under cron or CI).
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         readonly string dir = Directory.CreateTempSubdirectory("tunconverter").FullName;
+
+        public void Dispose() => Directory.Delete(dir, true);
 
         string run(string file, string arguments)
         {
