@@ -164,7 +164,7 @@ namespace tunconverter
             int chunksize = BitConverter.ToInt32(bytes, 0);
 			input.Seek(7, SeekOrigin.Current);
             input.Read(bytes, 0, 1);
-            channels = Convert.ToInt32(bytes[0]);
+            channels = bytes[0];
             if(chunksize == 12)
             {
                 input.Read(bytes, 0, 4);
